@@ -137,6 +137,18 @@ namespace SolbeRa.Tests
         }
 
         [Fact]
+        public void MarkersAfterTheirFirstLetterOrAPartialCopyAreFound()
+        {
+            var lab = new LabDataFileWrapper(LabFile.Write(_folder,
+                "FILE-F", "FILE-DATE-TIME", 0, LabFile.Seconds, "s", "sbeam", new byte[20], 1, 2f, "FRF", "FREQ", 1, 4.5, "TETEMP", 0, 21.5));
+
+            Assert.Equal(2021, lab.DateCreatedFromFile.Year);
+            Assert.Equal(new[] { 2f }, lab.SbeamFloats);
+            Assert.Equal(4.5, lab.IgramPP);
+            Assert.Equal(21.5, lab.GetMaxHeaderValue("TEMP"));
+        }
+
+        [Fact]
         public void ZipFileYieldsItsLabEntriesOnly()
         {
             var zipPath = Path.Combine(_folder, "files.zip");

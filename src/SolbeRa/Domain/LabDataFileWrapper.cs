@@ -322,9 +322,9 @@ namespace SolbeRa.Domain
         }
 
         /// <summary>
-        /// Leaves the stream positioned just after the match. On a mismatch the loop resumes after
-        /// the mismatched byte without re-checking it, so a match that starts on that byte is
-        /// missed. At end of stream ReadByte returns -1, which ends the loop with false.
+        /// Leaves the stream positioned just after the match. On a mismatch the search resumes one
+        /// byte after where that attempt began. At end of stream ReadByte returns -1, which ends
+        /// the loop with false.
         /// </summary>
         private static bool FindQuickly(Stream stream, IEnumerable<char> header)
         {
@@ -332,11 +332,13 @@ namespace SolbeRa.Domain
             var flag = false;
             while (!flag && num != -1)
             {
+                var start = stream.Position;
                 foreach (var c in header)
                 {
                     if ((num = stream.ReadByte()) != c)
                     {
                         flag = false;
+                        stream.Position = start + 1;
                         break;
                     }
                     flag = true;
