@@ -67,7 +67,7 @@ namespace SolbeRa.Tests
 
             var lab = new LabDataFileWrapper(path);
 
-            var expected = new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(LabFile.Seconds).ToLocalTime();
+            var expected = LabFile.Date(LabFile.Seconds);
             Assert.Equal(expected, lab.DateCreatedFromFile);
             Assert.Equal(expected.ToString("G"), lab.ToString());
             Assert.Equal(Path.GetFileName(path), lab.Filename);
@@ -163,9 +163,8 @@ namespace SolbeRa.Tests
 
             var labs = LabDataFileWrapper.GetLabFilesFromZipFile(zipPath).ToList();
 
-            var epoch = new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             Assert.Equal(new[] { "a.LAB", "b.lab" }, labs.Select(o => o.Filename));
-            Assert.Equal(new[] { epoch.AddSeconds(1e9).ToLocalTime(), epoch.AddSeconds(2e9).ToLocalTime() }, labs.Select(o => o.DateCreatedFromFile));
+            Assert.Equal(new[] { LabFile.Date(1e9), LabFile.Date(2e9) }, labs.Select(o => o.DateCreatedFromFile));
             Assert.Equal(new[] { 2f, 3f }, labs[1].SbeamFloats);
             Assert.Throws<ArgumentException>(() => new LabDataFileWrapper("d.LAB", zipPath));
         }

@@ -26,6 +26,9 @@ namespace SolbeRa.Tests
 
         public static object[] Sections() => Sections(Seconds, Sbeam, Freq);
 
+        public static DateTime Date(double seconds) =>
+            new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds).ToLocalTime();
+
         public static byte[] Bytes(params object[] parts)
         {
             var bytes = new List<byte>();
