@@ -1,6 +1,8 @@
 using SolbeRa.Domain;
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Numerics;
 
 namespace LabFileParser
 {
@@ -36,25 +38,29 @@ namespace LabFileParser
                 // valid JSON; an empty spectrum gives "[]".
                 if (index == count)
                 {
-                    Console.Write(x);
+                    Console.Write(ToJson(x));
                 }
-                else Console.WriteLine(x + ",");
+                else Console.WriteLine(ToJson(x) + ",");
             }
 
             Console.WriteLine("],");
 
             var frequency = lab.GetMaxHeaderValue("FREQ");
-            Console.WriteLine("\"frequency\":" + frequency + ",");
+            Console.WriteLine("\"frequency\":" + ToJson(frequency) + ",");
             var temperature = lab.GetMaxHeaderValue("TEMP");
-            Console.WriteLine("\"temperature\":" + temperature + ",");
+            Console.WriteLine("\"temperature\":" + ToJson(temperature) + ",");
             var maxSpec = lab.GetMaxHeaderValue("MAX.SPECTROMETER");
-            Console.WriteLine("\"maxSpectrometer\":" + maxSpec + ",");
+            Console.WriteLine("\"maxSpectrometer\":" + ToJson(maxSpec) + ",");
             var maxStrength = lab.GetMaxHeaderValue("STRENGTH");
-            Console.WriteLine("\"maxSignalStrength\":" + maxStrength + ",");
+            Console.WriteLine("\"maxSignalStrength\":" + ToJson(maxStrength) + ",");
             var pressure = lab.GetMaxHeaderValue("PRESS");
-            Console.WriteLine("\"pressure\":" + pressure + ",");
+            Console.WriteLine("\"pressure\":" + ToJson(pressure) + ",");
             // The date is written using the current culture's DateTime format, not a fixed one.
             Console.WriteLine("\"dateTime\": \"" + lab.DateCreatedFromFile + "\"}");
         }
+
+        // JSON has no NaN or Infinity, so those are written as null.
+        private static string ToJson<T>(T value) where T : IFloatingPointIeee754<T> =>
+            T.IsFinite(value) ? value.ToString(null, CultureInfo.InvariantCulture) : "null";
     }
 }

@@ -1,6 +1,7 @@
 using SolbeRa.Domain;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -20,9 +21,10 @@ namespace SolbeRa.Tests
         {
             var output = new StringWriter();
             var error = new StringWriter();
-            var (oldOut, oldError) = (Console.Out, Console.Error);
+            var (oldOut, oldError, oldCulture) = (Console.Out, Console.Error, CultureInfo.CurrentCulture);
             Console.SetOut(output);
             Console.SetError(error);
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
             try
             {
                 Assembly.Load("LabFileParser").EntryPoint.Invoke(null, new object[] { args });
@@ -31,6 +33,7 @@ namespace SolbeRa.Tests
             {
                 Console.SetOut(oldOut);
                 Console.SetError(oldError);
+                CultureInfo.CurrentCulture = oldCulture;
             }
             return (output.ToString(), error.ToString());
         }
@@ -48,7 +51,12 @@ namespace SolbeRa.Tests
             Assert.Equal(3.25, json.GetProperty("maxSpectrometer").GetDouble());
             Assert.Equal(0.75, json.GetProperty("maxSignalStrength").GetDouble());
             Assert.Equal(1013.0, json.GetProperty("pressure").GetDouble());
-            Assert.Equal(new LabDataFileWrapper(path).DateCreatedFromFile.ToString(), json.GetProperty("dateTime").GetString());
+            Assert.Equal(new LabDataFileWrapper(path).DateCreatedFromFile.ToString(CultureInfo.GetCultureInfo("de-DE")), json.GetProperty("dateTime").GetString());
+
+            var notNumbers = LabFile.Write(_folder, LabFile.Sections(LabFile.Seconds, new[] { float.NaN }, new[] { double.NaN }));
+            json = JsonDocument.Parse(RunProgram(notNumbers).Out).RootElement;
+            Assert.Equal(JsonValueKind.Null, json.GetProperty("powerSpectrum")[0].ValueKind);
+            Assert.Equal(JsonValueKind.Null, json.GetProperty("frequency").ValueKind);
         }
 
         [Fact]
