@@ -27,7 +27,7 @@ namespace SolbeRa.Domain
         private double? _flow;
         private double? _gasCellTemperature;
         private double? _pressure;
-        private double? _opticsTemerature;
+        private double? _opticsTemperature;
         private double? _badScanCounter;
         private double? _stirlingStandby;
         private double? _stirlingCold;
@@ -43,9 +43,9 @@ namespace SolbeRa.Domain
                 throw new ArgumentException($"LAB file does not exist: {filePath}", nameof(filePath));
             if (_zipFile != null)
             {
-                using (var zipFile2 = ZipFile.OpenRead(_zipFile))
+                using (var archive = ZipFile.OpenRead(_zipFile))
                 {
-                    if (!zipFile2.Entries.Any(o => o.FullName.Equals(filePath)))
+                    if (!archive.Entries.Any(o => o.FullName.Equals(filePath)))
                         throw new ArgumentException($"LAB file does not exist {filePath} in {zipFile}");
                 }
             }
@@ -196,7 +196,7 @@ namespace SolbeRa.Domain
 
         public double Pressure => GetValueFromDiagnostics(ref _pressure, 13);
 
-        public double OpticsTemperature => GetValueFromDiagnostics(ref _opticsTemerature, 14);
+        public double OpticsTemperature => GetValueFromDiagnostics(ref _opticsTemperature, 14);
 
         public double BadScanCounter => GetValueFromDiagnostics(ref _badScanCounter, 15);
 
