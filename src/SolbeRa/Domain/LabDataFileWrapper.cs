@@ -75,11 +75,11 @@ namespace SolbeRa.Domain
                         // Skips 4 bytes after the marker before reading the 8-byte big-endian
                         // double.
                         stream.Seek(4L, SeekOrigin.Current);
-                        var num = GetDoubleFromStream(stream);
+                        var seconds = GetDoubleFromStream(stream);
                         // The double counts seconds since 1904-01-01 UTC; for example 3600 gives
                         // 1904-01-01 01:00 UTC, then converted to local time.
                         _dateCreatedFromFile =
-                            new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(num).ToLocalTime();
+                            new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds).ToLocalTime();
                     }
                 }
 
@@ -121,9 +121,9 @@ namespace SolbeRa.Domain
                         // The count is checked against the remaining stream length before
                         // allocating, so a corrupt count cannot request a buffer larger than the
                         // file.
-                        var intFromStream = GetCountFromStream(stream, 4);
-                        _sbeamData = new byte[intFromStream * 4];
-                        stream.Read(_sbeamData, 0, intFromStream * 4);
+                        var count = GetCountFromStream(stream, 4);
+                        _sbeamData = new byte[count * 4];
+                        stream.Read(_sbeamData, 0, count * 4);
                     }
                 }
 
@@ -143,9 +143,9 @@ namespace SolbeRa.Domain
                             throw new Exception("can't find diagnostics section");
                         // The count is read straight after the "FREQ" marker, with no skip, unlike
                         // sbeam and the header values.
-                        var intFromStream = GetCountFromStream(stream, 8);
-                        _diagnostics = new byte[intFromStream * 8];
-                        stream.Read(_diagnostics, 0, intFromStream * 8);
+                        var count = GetCountFromStream(stream, 8);
+                        _diagnostics = new byte[count * 8];
+                        stream.Read(_diagnostics, 0, count * 8);
                     }
                 }
 
@@ -328,23 +328,23 @@ namespace SolbeRa.Domain
         /// </summary>
         private static bool FindQuickly(Stream stream, IEnumerable<char> header)
         {
-            var num = 0;
-            var flag = false;
-            while (!flag && num != -1)
+            var lastByte = 0;
+            var found = false;
+            while (!found && lastByte != -1)
             {
                 var start = stream.Position;
                 foreach (var c in header)
                 {
-                    if ((num = stream.ReadByte()) != c)
+                    if ((lastByte = stream.ReadByte()) != c)
                     {
-                        flag = false;
+                        found = false;
                         stream.Position = start + 1;
                         break;
                     }
-                    flag = true;
+                    found = true;
                 }
             }
-            return flag;
+            return found;
         }
     }
 }
