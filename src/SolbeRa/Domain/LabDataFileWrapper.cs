@@ -99,8 +99,7 @@ namespace SolbeRa.Domain
                 {
                     // The four bytes are reversed before conversion, so each value is read as
                     // big-endian while BitConverter expects little-endian on x86.
-                    var f = BitConverter.ToSingle(new[] { bytes[i + 3], bytes[i + 2], bytes[i + 1], bytes[i] }, 0);
-                    yield return f;
+                    yield return BitConverter.ToSingle(new[] { bytes[i + 3], bytes[i + 2], bytes[i + 1], bytes[i] }, 0);
                 }
             }
         }
@@ -221,9 +220,8 @@ namespace SolbeRa.Domain
             }
             // Deferred query: each enumeration builds new wrappers, and each constructor reopens
             // the archive and reads the date section again.
-            var labFiles = from o in list
-                           select new LabDataFileWrapper(o, zipFilePath);
-            return labFiles;
+            return from o in list
+                   select new LabDataFileWrapper(o, zipFilePath);
         }
 
         private static int GetIntFromStream(Stream stream)
